@@ -19,6 +19,11 @@ namespace Worldgate
         public const int Proto = 1;
         internal const string TargetPos = "wg_target_pos";
 
+        // The share operations and the reasons a peer may use a portal, as Access numbers them.
+        public enum Op { SetEveryone = Access.OpPublic, SetWard = Access.OpWard, Share = Access.OpAddShare, Remove = Access.OpRemoveShare, Absorb = Access.OpLegacy }
+        public const int WhyMine = (int)Access.Reason.Mine, WhyOpen = (int)Access.Reason.Public, WhyHasYou = (int)Access.Reason.Shared,
+            WhyWarded = (int)Access.Reason.Ward, WhyAdmin = (int)Access.Reason.Admin, WhyLegacy = (int)Access.Reason.Legacy;
+
         // True while AllPortals reads the list, so the marked portals are not filtered out.
         public static bool Unfiltered;
 

@@ -219,4 +219,11 @@ namespace Worldgate
             else Dive.Abort();
         }
     }
+
+    // The game's jump asks the travel check first.
+    [HarmonyPatch(typeof(TeleportWorld), nameof(TeleportWorld.Teleport))]
+    internal static class CheckBeforeJump
+    {
+        private static bool Prefix(TeleportWorld __instance, Player player) => Travel.BeforeJump(__instance, player);
+    }
 }
