@@ -255,6 +255,9 @@ Each action is followed by one second of frames.";
             t += Loop.FrameTime;
             if (me.IsTeleporting()) jumped = true;
             else if (jumped) break;
+            // What the screen shows while the jump is under way, twice a second.
+            if (jumped && Time.frameCount % 15 == 0)
+                Out($"  {t:0.0} s: camera at {Show(Camera.main.transform.position)}, field of view {Camera.main.fieldOfView:0}, {Overlay()}");
             else if (!me.IsWalking()) still += Loop.FrameTime;
         }
         Frames();
@@ -347,12 +350,17 @@ Each action is followed by one second of frames.";
             }
             if (sb.Length > 0) Out("  " + sb.ToString().TrimEnd());
         }
-        // The dive's overlay: a whole-screen wash and a ring of streaks on its own canvas.
+        Out("dive overlay: " + Overlay());
+    }
+
+    // The dive's overlay: a whole-screen wash and a ring of streaks on its own canvas, under the
+    // plug-in's manager object; and the game's loading screen.
+    static string Overlay()
+    {
         Transform fx = manager.transform.Find("WorldgateDiveFx");
         Image wash = fx == null ? null : fx.Find("Wash")?.GetComponent<Image>();
         int streaks = fx == null ? 0 : fx.GetComponentsInChildren<Image>(true).Count(i => i.name == "S" && i.enabled);
-        Out($"dive overlay: wash {(wash != null && wash.enabled ? wash.color.a : 0f):0.00}, streaks shown {streaks}" +
-            $", loading screen {LoadingAlpha():0.00}");
+        return $"wash {(wash != null && wash.enabled ? wash.color.a : 0f):0.00}, streaks shown {streaks}, loading screen {LoadingAlpha():0.00}";
     }
 
     // ------------------------------------------------------------------ portals

@@ -86,13 +86,6 @@ public class Humanoid : Character
     // Stand-in only: the names of the items carried (prefab names, e.g. "CopperOre").
     public List<string> m_inventory = new List<string>();
 
-    protected override void Awake()
-    {
-        base.Awake();
-        // A copy of a prefab must not share the prefab's list.
-        m_inventory = new List<string>(m_inventory);
-    }
-
     // False while an item that may not pass through a portal is carried, unless all items may.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public bool IsTeleportable(bool allowAllItems)

@@ -20,6 +20,7 @@ public class Localization
                 {
                     { "piece_noaccess", "You have no access here" },
                     { "piece_portal", "Portal" },
+                    { "piece_portal_description", "Travel between two portals of the same tag" },
                     { "piece_portal_tag", "Tag" },
                     { "piece_portal_target_found", "Connected" },
                     { "piece_portal_target_none", "No connection" },
@@ -47,6 +48,7 @@ public class Localization
                 {
                     { "piece_noaccess", "Du hast hier keinen Zugang" },
                     { "piece_portal", "Portal" },
+                    { "piece_portal_description", "Reise zwischen zwei Portalen mit gleichem Namen" },
                     { "piece_portal_tag", "Name" },
                     { "piece_portal_target_found", "Verbunden" },
                     { "piece_portal_target_none", "Keine Verbindung" },

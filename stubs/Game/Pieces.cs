@@ -1,5 +1,6 @@
 // Stand-ins for the game's buildable pieces, items and wards: plain, lets the plug-in run; not
 // the game.
+using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -48,8 +49,10 @@ public class WearNTear : MonoBehaviour
 
 public class ItemDrop : MonoBehaviour
 {
+    [Serializable]
     public class ItemData
     {
+        [Serializable]
         public class SharedData
         {
             // The build table of a tool.

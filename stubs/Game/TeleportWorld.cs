@@ -1,11 +1,13 @@
 // Stand-ins for the game's portal and its effects: plain, lets the plug-in run; not the game.
-using System.Collections.Generic;
+using System;
 using System.Runtime.CompilerServices;
 using Splatform;
 using UnityEngine;
 
+[Serializable]
 public class EffectList
 {
+    [Serializable]
     public class EffectData
     {
         public GameObject m_prefab;

@@ -42,21 +42,10 @@ public class TextInput : MonoBehaviour
     private void Update()
     {
         if (!m_visible) return;
-        // Escape closes the box; Enter hands the portal its own text back (nothing was typed).
-        if (ZInput.GetKeyDown(KeyCode.Escape, false))
+        // Escape or Enter closes the box; nothing can be typed into it here.
+        if (ZInput.GetKeyDown(KeyCode.Escape, false) || ZInput.GetKeyDown(KeyCode.Return, false))
         {
             m_visible = false;
-            m_receiver = null;
-        }
-        else if (ZInput.GetKeyDown(KeyCode.Return, false))
-        {
-            m_visible = false;
-            if (m_receiver != null)
-            {
-                string text = m_receiver.GetText();
-                if (m_charLimit > 0 && text.Length > m_charLimit) text = text.Substring(0, m_charLimit);
-                m_receiver.SetText(text);
-            }
             m_receiver = null;
         }
     }
