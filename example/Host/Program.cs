@@ -255,10 +255,10 @@ Each action is followed by one second of frames.";
             t += Loop.FrameTime;
             if (me.IsTeleporting()) jumped = true;
             else if (jumped) break;
+            else if (!me.IsWalking()) still += Loop.FrameTime;
             // What the screen shows while the jump is under way, twice a second.
             if (jumped && Time.frameCount % 15 == 0)
                 Out($"  {t:0.0} s: camera at {Show(Camera.main.transform.position)}, field of view {Camera.main.fieldOfView:0}, {Overlay()}");
-            else if (!me.IsWalking()) still += Loop.FrameTime;
         }
         Frames();
         if (!jumped)

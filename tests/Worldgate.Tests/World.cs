@@ -40,6 +40,27 @@ namespace Worldgate.Tests
             Loop.Step(2);
         }
 
+        // A portal piece built by the local player at (x, z), named as a player names it.
+        public static TeleportWorld Portal(string name, float x, float z, string prefab = HousingPiece.PrefabName)
+        {
+            TeleportWorld tw = GameWorld.Build(prefab, new Vector3(x, 0f, z), Quaternion.identity).GetComponent<TeleportWorld>();
+            if (name != null) tw.SetText(name);
+            Loop.Step();
+            return tw;
+        }
+
+        public static ZDO Zdo(TeleportWorld tw) => tw.GetComponent<ZNetView>().GetZDO();
+
+        // The local player's request to the server to link a portal to another, as the menu sends it.
+        public static void Link(TeleportWorld from, TeleportWorld to)
+        {
+            ZRoutedRpc.instance.InvokeRoutedRPC(Net.Select, Zdo(from).m_uid, to == null ? ZDOID.None : Zdo(to).m_uid);
+            Loop.Step();
+        }
+
+        // The centre messages shown to the local player so far.
+        public static System.Collections.Generic.List<string> Messages => MessageHud.instance.m_shown;
+
         private sealed class Tee : StringWriter
         {
             private readonly TextWriter first;
