@@ -67,10 +67,13 @@ Each action is followed by one second of frames.";
         Loop.Seconds(1f);
         Out("world started; type help for the commands");
 
+        // Typed commands follow a prompt; piped ones are echoed after it.
         bool echo = System.Console.IsInputRedirected;
-        string line;
-        while ((line = System.Console.ReadLine()) != null)
+        while (true)
         {
+            if (!echo) System.Console.Write("> ");
+            string line = System.Console.ReadLine();
+            if (line == null) break;
             line = line.Trim();
             if (line.Length == 0 || line.StartsWith("#")) continue;
             if (echo) Out("> " + line);
@@ -165,7 +168,8 @@ Each action is followed by one second of frames.";
             }
             case "key":
                 Need(a, 2, "key <KeyCode>");
-                ZInput.Press((KeyCode)System.Enum.Parse(typeof(KeyCode), a[1], true));
+                if (!System.Enum.TryParse(a[1], true, out KeyCode key)) { Out("no key " + a[1] + "; a KeyCode name, e.g. Return"); return; }
+                ZInput.Press(key);
                 Frames();
                 return;
             case "enter":

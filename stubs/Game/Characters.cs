@@ -235,9 +235,10 @@ public class Player : Humanoid
             }
             else
             {
-                // The last step is shortened so the walk ends on the spot.
+                // The last step is shortened so the walk ends on the spot. While text input is
+                // open the player's controller takes no input, as the game's does.
                 float step = WalkSpeed * dt;
-                Vector3 dir = d / left * Mathf.Min(1f, left / step);
+                Vector3 dir = TextInput.IsVisible() ? Vector3.zero : d / left * Mathf.Min(1f, left / step);
                 SetControls(dir, false, false, false, false, false, false, false, false, false, false, false);
             }
         }

@@ -9,6 +9,8 @@ public class GameCamera : MonoBehaviour
     public float m_distance = 4f;
     // The sky's own camera, kept at the main camera's field of view.
     public Camera m_skyCamera;
+    // The field of view the camera is set to each frame.
+    public float m_fov = 65f;
 
     private const float HeadHeight = 1.7f;
     private const float Height = 0.6f;
@@ -30,6 +32,7 @@ public class GameCamera : MonoBehaviour
             transform.SetPositionAndRotation(at, Quaternion.LookRotation(head - at, Vector3.up));
         }
         Camera main = GetComponent<Camera>();
+        if (main != null) main.fieldOfView = m_fov;
         if (m_skyCamera != null && main != null) m_skyCamera.fieldOfView = main.fieldOfView;
     }
 }
