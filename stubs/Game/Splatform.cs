@@ -38,12 +38,6 @@ namespace Splatform
 
         public static IDistributionPlatform DistributionPlatform => s_platform;
 
-        // Stand-in only: who the local user is.
-        public static void SetLocalUser(PlatformUserID id)
-        {
-            s_platform.User.Id = id;
-        }
-
         private class User : IPlatformUser
         {
             public PlatformUserID Id = new PlatformUserID("Steam_1000");

@@ -143,13 +143,6 @@ public class ZNet : MonoBehaviour
         return peer;
     }
 
-    // Stand-in only: a peer leaves.
-    public void RemovePeer(long uid)
-    {
-        m_peers.RemoveAll(p => p.m_uid == uid);
-        m_peerPlayers.Remove(uid);
-    }
-
     private static PlayerInfo MakePlayer(ZDOID characterID, string name, PlatformUserID id)
     {
         return new PlayerInfo

@@ -109,11 +109,6 @@ namespace UnityEngine
             routine.Finish();
         }
 
-        public void StopAllCoroutines()
-        {
-            StopAllRoutines();
-        }
-
         internal void StopAllRoutines()
         {
             if (m_routines == null) return;

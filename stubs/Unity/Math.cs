@@ -10,7 +10,6 @@ namespace UnityEngine
     {
         public const float PI = 3.14159274f;
         public const float Deg2Rad = PI / 180f;
-        public const float Rad2Deg = 180f / PI;
 
         public static bool Approximately(float a, float b)
         {
@@ -62,8 +61,6 @@ namespace UnityEngine
         public static int RoundToInt(float f) => (int)Math.Round(f, MidpointRounding.ToEven);
 
         public static float Floor(float f) => (float)Math.Floor(f);
-
-        public static int FloorToInt(float f) => (int)Math.Floor(f);
 
         // Smooth 2D gradient noise (improved Perlin noise) mapped to 0..1.
         public static float PerlinNoise(float x, float y)
@@ -247,12 +244,6 @@ namespace UnityEngine
         public static Quaternion Euler(float x, float y, float z)
         {
             return Axis(0f, 1f, 0f, y) * Axis(1f, 0f, 0f, x) * Axis(0f, 0f, 1f, z);
-        }
-
-        public static Quaternion AngleAxis(float angle, Vector3 axis)
-        {
-            Vector3 n = axis.normalized;
-            return Axis(n.x, n.y, n.z, angle);
         }
 
         private static Quaternion Axis(float ax, float ay, float az, float degrees)
@@ -518,8 +509,6 @@ namespace UnityEngine
             get => m_extents * 2f;
             set => m_extents = value * 0.5f;
         }
-
-        public Vector3 extents => m_extents;
 
         public Vector3 min => m_center - m_extents;
 

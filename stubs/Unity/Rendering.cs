@@ -155,7 +155,6 @@ namespace UnityEngine
 
         public Shader shader { get { return m_Shader; } set { m_Shader = value; } }
         public Color color { get { return GetColor("_Color"); } set { SetColor("_Color", value); } }
-        public Texture mainTexture { get { return GetTexture("_MainTex"); } set { SetTexture("_MainTex", value); } }
 
         public void SetFloat(string name, float value)
         {

@@ -144,25 +144,9 @@ namespace UnityEngine
             if (bpp == 4) m_Data[i + 3] = ToByte(color.a);
         }
 
-        public Color GetPixel(int x, int y)
-        {
-            x = Wrap(x, m_Width);
-            y = Wrap(y, m_Height);
-            byte r, g, b, a;
-            Read(x, y, out r, out g, out b, out a);
-            return new Color(r / 255f, g / 255f, b / 255f, a / 255f);
-        }
-
         private static byte ToByte(float v)
         {
             return (byte)Math.Round(Math.Clamp(v, 0f, 1f) * 255f);
-        }
-
-        private int Wrap(int v, int size)
-        {
-            if (wrapMode == TextureWrapMode.Clamp) return v < 0 ? 0 : v >= size ? size - 1 : v;
-            v %= size;
-            return v < 0 ? v + size : v;
         }
 
         private void Read(int x, int y, out byte r, out byte g, out byte b, out byte a)

@@ -114,11 +114,6 @@ namespace UnityEngine
             m_parent.m_children.Add(this);
         }
 
-        public int GetSiblingIndex()
-        {
-            return m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
-        }
-
         // ----- pose -----
 
         public Vector3 localPosition
