@@ -20,7 +20,7 @@ namespace Worldgate.Tests
             Assert.Contains(p, ObjectDB.instance.GetItemPrefab("Hammer").GetComponent<ItemDrop>()
                 .m_itemData.m_shared.m_buildPieces.m_pieces);
             Assert.Contains(HousingPiece.Hash, Game.instance.PortalPrefabHash);
-            Assert.Equal("Network Portal", Localization.instance.Localize(p.GetComponent<Piece>().m_name));
+            Assert.Equal("Worldgate Portal", Localization.instance.Localize(p.GetComponent<Piece>().m_name));
         }
 
         [Fact]
@@ -98,7 +98,7 @@ namespace Worldgate.Tests
                 Assert.Equal("Netzportal: A portal you can point at any other network portal you may use.",
                     Localization.instance.Localize("$wg_piece: $wg_piece_desc"));
                 Localization.instance.SetLanguage("English");
-                Assert.Equal("Network Portal", Localization.instance.Localize("$wg_piece"));
+                Assert.Equal("Worldgate Portal", Localization.instance.Localize("$wg_piece"));
             }
             finally
             {
