@@ -170,9 +170,9 @@ namespace Worldgate
             foreach (var e in Shares(z))
             {
                 // An id row must match the id exactly. A name-only row matches the name ignoring
-                // case, and only when the requester has a name.
+                // case, and only when the requester has a name and no id.
                 if ((e.Key.Length > 0 && e.Key == w.Id)
-                    || (e.Key.Length == 0 && w.Name.Length > 0 && string.Equals(e.Value, w.Name, StringComparison.OrdinalIgnoreCase)))
+                    || (e.Key.Length == 0 && w.Id.Length == 0 && w.Name.Length > 0 && string.Equals(e.Value, w.Name, StringComparison.OrdinalIgnoreCase)))
                     return Reason.Shared;
             }
             if (WardsAllowed(z) && InWardOf(z.GetPosition(), w.PlayerId)) return Reason.Ward;

@@ -69,7 +69,7 @@ internal sealed class Dive : MonoBehaviour
 
     // The travelling cover: a copy of the build part-way through and the world being forgotten.
     private Material coverMat, backMat, sparkMat;
-    private Mesh coverMesh;
+    private Mesh coverMesh, backMesh;
     private GameObject cover;
     private Transform coverCam;
     private Transform copyRoot;
@@ -285,8 +285,8 @@ internal sealed class Dive : MonoBehaviour
     {
         if (phase != Phase.Idle)
             Last += $" | ended in {phase} after {Time.unscaledTime - phaseAt:0.00} s, from " +
-                    $"{new System.Diagnostics.StackTrace(1).GetFrame(0).GetMethod().Name}/" +
-                    $"{new System.Diagnostics.StackTrace(2).GetFrame(0).GetMethod().Name}";
+                    $"{new System.Diagnostics.StackTrace(1).GetFrame(0)?.GetMethod().Name}/" +
+                    $"{new System.Diagnostics.StackTrace(2).GetFrame(0)?.GetMethod().Name}";
         // Every step checks its own state, so End can run repeatedly and from Idle.
         Unhide();
         Silence(false);
@@ -812,7 +812,7 @@ internal sealed class Dive : MonoBehaviour
             back.transform.SetParent(coverCam, false);
             back.transform.localPosition = new Vector3(0f, 0f, 25f);
             back.transform.localScale = new Vector3(120f, 120f, 1f);
-            Mesh quad = new() { name = "wg_cover_quad" };
+            Mesh quad = backMesh = new() { name = "wg_cover_quad" };
             quad.vertices = new[] { new Vector3(-.5f, -.5f, 0), new Vector3(.5f, -.5f, 0),
                 new Vector3(-.5f, .5f, 0), new Vector3(.5f, .5f, 0) };
             quad.uv = new[] { new Vector2(0, 0), new Vector2(1, 0), new Vector2(0, 1), new Vector2(1, 1) };
@@ -991,8 +991,11 @@ internal sealed class Dive : MonoBehaviour
         if (backMat != null) Destroy(backMat);
         foreach (Material m in copyMats) if (m != null) Destroy(m);
         copyMats.Clear();
+        if (loadSparks != null) Destroy(loadSparks.gameObject);
+        if (backMesh != null) Destroy(backMesh);
         cover = null;
         backMat = null;
+        backMesh = null;
         coverCam = copyRoot = null;
         loadSparks = null;
     }

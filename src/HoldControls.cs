@@ -225,7 +225,7 @@ namespace Worldgate
             if (!Plugin.Animate) { amount = 0f; }  // animate: the light edge, turned off there too
             // Nothing to add and nothing to undo.
             if (amount <= 0.001f && !chromaOn) { return; }
-            if (Camera.main != modelCam) { modelCam = Camera.main; triedModel = haveModel = chromaOn = false; }  // a new camera: look again, do not trust the old
+            if (Camera.main != modelCam) { Restore(); modelCam = Camera.main; triedModel = haveModel = chromaOn = false; }  // a new camera: put the old profile back, look again, do not trust the old
             if (!triedModel) { FindModel(); }
             if (!haveModel) { return; }
             try

@@ -899,6 +899,9 @@ namespace Worldgate
             }
 
             root = new GameObject("WorldgateMenu");
+            // A rebuild starts with no rails and no scale applied, as the first build does.
+            rails.Clear();
+            guiScale = -1f;
             // Held inactive while it is built, so nothing shows half-made.
             root.SetActive(false);
             // The tree outlives scene loads and stays built with the language it was made in.
@@ -1790,9 +1793,12 @@ namespace Worldgate
             Graphic g;
             Color target;
             bool have;
+            // How many colours have been set, so a hover can tell whether another came since.
+            public int Sets;
 
             public void Set(Color c)
             {
+                Sets++;
                 // The graphic is looked up on the first Set, so Tint can be added before its
                 // target is set.
                 if (g == null) g = GetComponent<Graphic>();
@@ -1818,6 +1824,7 @@ namespace Worldgate
         {
             Tint label;
             Color before;
+            int mark;
 
             public void Bind(Tint t)
             {
@@ -1827,14 +1834,16 @@ namespace Worldgate
             public void OnPointerEnter(PointerEventData e)
             {
                 Graphic g = label.GetComponent<Graphic>();
-                // The colour in place when the pointer arrived is the one restored on exit.
+                // The colour in place when the pointer arrived is the one restored on exit,
+                // unless a new one, such as the active sort's, was set meanwhile.
                 before = g.color;
                 label.Set(AccentBright);
+                mark = label.Sets;
             }
 
             public void OnPointerExit(PointerEventData e)
             {
-                label.Set(before);
+                if (label.Sets == mark) label.Set(before);
             }
         }
 

@@ -95,6 +95,7 @@ namespace Worldgate
 
         private static void Put(string kind, List<Vector3> list)
         {
+            Load();
             string who = Who();
             if (who == null) return;
             // Replaces every entry of this player and kind, so the list passed in is the whole new

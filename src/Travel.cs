@@ -27,9 +27,11 @@ namespace Worldgate
         /// </summary>
         private static readonly Dictionary<ZDOID, float> approved = new Dictionary<ZDOID, float>();
         /// <summary>
-        /// Portals asked about with no answer yet; at most one ask per portal is in flight.
+        /// Portals asked about with no answer yet, each with the number of its ask; at most one ask
+        /// per portal is in flight.
         /// </summary>
-        private static readonly HashSet<ZDOID> pending = new HashSet<ZDOID>();
+        private static readonly Dictionary<ZDOID, int> pending = new Dictionary<ZDOID, int>();
+        private static int asks;
         // a jump already under way, not to be asked about again before it happens
         private static readonly HashSet<ZDOID> leading = new HashSet<ZDOID>();
         private static readonly FieldInfo NView = AccessTools.Field(typeof(TeleportWorld), "m_nview");
@@ -159,19 +161,22 @@ namespace Worldgate
             }
             // A jump already scheduled by TeleportAfter is not asked about again.
             if (leading.Contains(id)) return false;
-            if (!pending.Add(id)) return false;
+            if (pending.ContainsKey(id)) return false;
+            pending[id] = ++asks;
             ZRoutedRpc.instance.InvokeRoutedRPC(Ask, id);
-            Plugin.Instance.StartCoroutine(Timeout(portal, player, id));
+            Plugin.Instance.StartCoroutine(Timeout(portal, player, id, asks));
             // The game's jump is held back here. OnAnswer or Timeout starts it again later.
             return false;
         }
 
         // an answer that never came is not a refusal: the jump happens, this client stops asking
-        private static IEnumerator Timeout(TeleportWorld portal, Player player, ZDOID id)
+        private static IEnumerator Timeout(TeleportWorld portal, Player player, ZDOID id, int ask)
         {
             yield return new WaitForSeconds(AnswerTimeout);
-            // OnAnswer removes the entry, so a missing entry means the answer came first.
-            if (!pending.Remove(id)) yield break;       // it was answered
+            // OnAnswer removes the entry, so a missing entry, or one of a later ask, means the
+            // answer came first.
+            if (!pending.TryGetValue(id, out int now) || now != ask) yield break;      // it was answered
+            pending.Remove(id);
             serverSilent = true;
             Plugin.Log.LogInfo("Portal Network: no answer from the server about travel; using vanilla travel from here on.");
             if (portal != null && player != null)

@@ -153,6 +153,7 @@ namespace Worldgate.Tests
             // As in a new session: what was read is forgotten and the file read again.
             typeof(Prefs).GetField("loaded", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
             ((List<string[]>)typeof(Prefs).GetField("lines", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)).Clear();
+            Prefs.SetDefault(new Vector3(12.3f, 1f, -5.1f));
             Assert.True(Prefs.GetDefault(out Vector3 d));
             Assert.True(Vector3.Distance(d, new Vector3(12.3f, 1f, -5.1f)) < 0.01f);
             Assert.True(Prefs.IsFavourite(new Vector3(7f, 0f, 7.4f)));

@@ -116,6 +116,31 @@ namespace Worldgate.Tests
             ZInput.Press(KeyCode.Escape);
             Loop.Seconds(1f);
             Assert.Null(Screen());
+
+            // Without its frame, a menu rebuilt for each new language keeps only its own rails.
+            var noFrame = new HarmonyLib.Harmony("wg.tests.menu");
+            noFrame.Patch(HarmonyLib.AccessTools.Method(typeof(FrameFx), nameof(FrameFx.Build)),
+                prefix: new HarmonyLib.HarmonyMethod(typeof(MenuTests), nameof(NoFrame)));
+            try
+            {
+                foreach (string language in new[] { "German", "English" })
+                {
+                    Localization.instance.SetLanguage(language);
+                    Open(src);
+                    ZInput.Press(KeyCode.Escape);
+                    Loop.Seconds(1f);
+                }
+            }
+            finally { noFrame.UnpatchAll("wg.tests.menu"); }
+            var rails = (List<RectTransform>)typeof(Menu).GetField("rails", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .GetValue(Object.FindObjectsByType<Menu>(FindObjectsSortMode.None)[0]);
+            Assert.All(rails, r => Assert.True(r != null));
+        }
+
+        private static bool NoFrame(ref FrameFx __result)
+        {
+            __result = null;
+            return false;
         }
 
         [Fact]

@@ -284,6 +284,7 @@ namespace Worldgate.Tests
             Assert.Equal(Access.Reason.Shared, Why("Steam_9", "Other"));
             Assert.Equal(Access.Reason.None, Why("Steam_8", "Eve"));
             Assert.Equal(Access.Reason.Shared, Why("", "DEE"));
+            Assert.Equal(Access.Reason.None, Why("Steam_7", "Dee")); // name rows are for players without an id
             Assert.Equal(Access.Reason.None, Why("", ""));
             z.Set(Access.OwnerKey, "");
             Assert.Equal(Access.Reason.None, Why()); // no id never matches no owner

@@ -74,13 +74,17 @@ namespace Worldgate.Tests
             Connect(a, b);
             Connect(c, a);
             StepIn(a);
+            float asked = Time.time;
             Assert.Equal(1, Sent(Travel.Ask));
             Answer(a, false, "t_closed");
             Assert.Equal(Tr.T("t_closed"), World.Messages.Last());
-            Assert.False(Jump());
 
-            StepIn(a);
+            // Asked again before the first ask's wait is up: that wait leaves the new ask alone.
+            Loop.Seconds(0.5f);
+            a.Teleport(Me);
             Assert.Equal(2, Sent(Travel.Ask));
+            Loop.Seconds(asked + 1.7f - Time.time);
+            Assert.False(Me.IsTeleporting());
             Answer(a, true);
             Assert.True(Jump());
             Assert.True(Near(Me.transform.position, b.transform.position, 2f));
@@ -217,6 +221,7 @@ namespace Worldgate.Tests
             Assert.Equal(65f, cam.fieldOfView);
             Assert.Equal(1f, Hud.instance.m_rootObject.GetComponent<CanvasGroup>()?.alpha ?? 1f);
             Assert.False(AudioListener.pause);
+            Assert.Null(Obj("WG_Sparks"));
             Walk(new Vector3(300f, 0f, 10f));
             Assert.True(Near(p.position, new Vector3(300f, 0f, 10f), 0.2f));
         }
