@@ -175,7 +175,7 @@ namespace Worldgate
             yield return new WaitForSeconds(AnswerTimeout);
             // OnAnswer removes the entry, so a missing entry, or one of a later ask, means the
             // answer came first.
-            if (!pending.TryGetValue(id, out int now) || now != ask) yield break;      // it was answered
+            if (!pending.TryGetValue(id, out int current) || current != ask) yield break;      // it was answered
             pending.Remove(id);
             serverSilent = true;
             Plugin.Log.LogInfo("Portal Network: no answer from the server about travel; using vanilla travel from here on.");
