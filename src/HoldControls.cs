@@ -7,7 +7,7 @@ using UnityTime = UnityEngine.Time;
 
 namespace Worldgate
 {
-    /// 1: steer the camera during the dive. Runs after the game has placed it for this frame.
+    /// Steer the camera during the dive. Runs after the game has placed it for this frame.
     [HarmonyPatch(typeof(GameCamera), "LateUpdate")]
     internal static class SteerCamera
     {
@@ -18,7 +18,7 @@ namespace Worldgate
         private static void Postfix(GameCamera __instance) { Dive.Steer(__instance); }
     }
 
-    /// 2: while he dives his controls are held.
+    /// While he dives his controls are held.
     [HarmonyPatch(typeof(Player), "SetControls")]
     internal static class HoldControls
     {
@@ -36,7 +36,7 @@ namespace Worldgate
         }
     }
 
-    /// 3: the game's black screen, handed to the dive each time it is updated.
+    /// The game's black screen, handed to the dive each time it is updated.
     [HarmonyPatch(typeof(Hud), "UpdateBlackScreen")]
     internal static class KeepBlackClear
     {
@@ -46,7 +46,7 @@ namespace Worldgate
         private static void Postfix(Hud __instance) { Dive.ClearBlack(__instance); }
     }
 
-    /// 4: the teleport itself : the dive begins where the game's teleport does.
+    /// The teleport itself : the dive begins where the game's teleport does.
     [HarmonyPatch(typeof(TeleportWorld), "Teleport")]
     internal static class DiveOnJump
     {

@@ -7,7 +7,7 @@ using UnityTime = UnityEngine.Time;
 
 namespace Worldgate
 {
-    /// i: whether the system has movement turned off - asked of it once in a while, not each frame.
+    /// Whether the system has movement turned off - asked of it once in a while, not each frame.
     internal static class Motion
     {
         private static bool reduced;
