@@ -59,8 +59,8 @@ namespace Worldgate
             Who w = new Who();
             if (sender == ZDOMan.GetSessionID())
             {
-                var au = PlatformManager.DistributionPlatform?.LocalUser;
-                if (au != null) w.Id = au.PlatformUserID.ToString();
+                var user = PlatformManager.DistributionPlatform?.LocalUser;
+                if (user != null) w.Id = user.PlatformUserID.ToString();
                 w.Name = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerName() : "";
                 w.PlayerId = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0L;
                 // IsServer holds on the server, so the server's own requests always count as

@@ -697,7 +697,7 @@ internal sealed class Dive : MonoBehaviour
             t.gameObject.layer = layer;
     }
 
-    private static void Mesh_(Transform parent, string name, Mesh mesh, Material mat, Transform like, int layer)
+    private static void CopyMesh(Transform parent, string name, Mesh mesh, Material mat, Transform like, int layer)
     {
         GameObject g = new(name) { layer = layer };
         g.transform.SetParent(parent, false);
@@ -752,10 +752,10 @@ internal sealed class Dive : MonoBehaviour
             // A per-copy material, tracked in copyMats so DestroyCover frees it.
             Material m = new(hmr.sharedMaterial);
             copyMats.Add(m);
-            Mesh_(copyRoot, "Housing", hmf.sharedMesh, m, housing, layer);
+            CopyMesh(copyRoot, "Housing", hmf.sharedMesh, m, housing, layer);
         }
         Transform vsrc = source.transform.Find("_target_found_red/WG_Vortex");
-        Mesh_(copyRoot, "Swirl", coverMesh, coverMat, vsrc, layer);
+        CopyMesh(copyRoot, "Swirl", coverMesh, coverMat, vsrc, layer);
 
         // The portal's own back-edge glows, so the copy is in the same soft light as the swirl.
         foreach (ParticleSystem ps in source.GetComponentsInChildren<ParticleSystem>(true))

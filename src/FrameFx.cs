@@ -156,10 +156,10 @@ namespace Worldgate
                     // A slice line reads: slice name step x y w h atlasX atlasY. Fewer fields
                     // throw, and the frame falls back.
                     int sx = Int(f[3]), sy = Int(f[4]), sw = Int(f[5]), sh = Int(f[6]);
-                    int kepX = Int(f[7]), kepY = Int(f[8]);
+                    int atlasX = Int(f[7]), atlasY = Int(f[8]);
                     Image img = Part(rt, name, Color.white, sx * unit, sy * unit, sw * unit, sh * unit);
                     // the atlas counts from the top, the sprite from the bottom.
-                    img.sprite = UnityEngine.Sprite.Create(glow, new Rect(kepX, atlas[1] - kepY - sh, sw, sh), new Vector2(0.5f, 0.5f), 100f, 0u, SpriteMeshType.FullRect);
+                    img.sprite = UnityEngine.Sprite.Create(glow, new Rect(atlasX, atlas[1] - atlasY - sh, sw, sh), new Vector2(0.5f, 0.5f), 100f, 0u, SpriteMeshType.FullRect);
                     Slice sl = new Slice { Img = img, Seed = ++seed * 3.7f };
                     // The tests run in this order. Any name not caught by the first three becomes
                     // a Path slice, even one not counted into pathMax; the clamp keeps its S at
@@ -261,7 +261,7 @@ namespace Worldgate
         // the stream : grows outward from the row (0.15-0.50s), then darkens.
         public void AddStreams(RectTransform stage, float halfWidth)
         {
-            // Optional: without AddStreams, streamUpdate does nothing.
+            // Optional: without AddStreams, UpdateStream does nothing.
             streamHalf = halfWidth;
             // The left streak is pivoted on its right edge and the right one on its left, so both
             // grow outward from the centre as their width rises from 0.
@@ -345,7 +345,7 @@ namespace Worldgate
             if (closeT >= 0f) { frameAlpha = 1f - Ease((closeT - 0.2f) / 0.1f); }
             baseImg.color = new Color(1f, 1f, 1f, frameAlpha);
             fill.color = new Color(fill.color.r, fill.color.g, fill.color.b, 0.95f * frameAlpha);
-            streamUpdate();
+            UpdateStream();
             // Both are 10 or more until Pulse or Retract is called, which places them outside
             // their windows.
             float pN = t - pulseAt, rN = t - retractAt;
@@ -357,22 +357,22 @@ namespace Worldgate
                 if (!animate) { a = 0.85f; }
                 else
                 {
-                    float onAt, pathPos, appear;
+                    float onAt, level, appear;
                     switch (sl.Kind)
                     {
                         case Kind.Tree:
                             onAt = 0.15f + 0.12f * sl.S;                                            // up the tree, in order
                             // Rises and falls between 0.75 and 1 every 4 s.
-                            pathPos = 0.875f + 0.125f * Mathf.Sin(2f * Mathf.PI * t / 4f);
+                            level = 0.875f + 0.125f * Mathf.Sin(2f * Mathf.PI * t / 4f);
                             break;
                         case Kind.Eye:
                             onAt = 0.28f;
-                            pathPos = 0.55f + 0.45f * Mathf.PerlinNoise(t * 0.9f, sl.Seed);         // a flicker, not a blink
+                            level = 0.55f + 0.45f * Mathf.PerlinNoise(t * 0.9f, sl.Seed);         // a flicker, not a blink
                             break;
                         case Kind.Valknut:
                             onAt = 0.55f;
                             // Between 0.7 and 1, every 5 s.
-                            pathPos = 0.7f + 0.3f * (0.5f + 0.5f * Mathf.Sin(2f * Mathf.PI * t / 5f));// a breath
+                            level = 0.7f + 0.3f * (0.5f + 0.5f * Mathf.Sin(2f * Mathf.PI * t / 5f));// a breath
                             break;
                         default:
                             // Path slices open from 0.2 s at S 0 to 0.55 s at S 1. The sweep's
@@ -380,16 +380,16 @@ namespace Worldgate
                             // 0.37 of its lift.
                             onAt = 0.2f + 0.35f * sl.S;
                             float head = Mathf.Repeat(t / 8f, 1f);
-                            pathPos = runes ? 0.55f + 0.45f * Gauss(sl.S - head, 0.06f) : 0.6f;    // one gentle sweep along the path
+                            level = runes ? 0.55f + 0.45f * Gauss(sl.S - head, 0.06f) : 0.6f;    // one gentle sweep along the path
                             break;
                     }
                     // Ambient pulls the level toward full, not down: 0.6 with ambient 0.5 becomes
                     // 0.8, and ambient 0 gives 1.
-                    pathPos = 1f - (1f - pathPos) * ambient;
+                    level = 1f - (1f - level) * ambient;
                     // Each slice fades in over 0.12 s from its own onAt. Once the phase is Open,
                     // it is whole.
                     appear = phase == Phase.Opening ? Ease((t - onAt) / 0.12f) : 1f;
-                    a = pathPos * appear;
+                    a = level * appear;
                     // the pulse, once.
                     if (pN >= 0f && pN < 0.8f)
                     {
@@ -420,14 +420,14 @@ namespace Worldgate
                 }
 
                 // written only where it has to change - a still frame costs nothing.
-                float og = Mathf.Clamp01(a) * frameAlpha;
+                float alpha = Mathf.Clamp01(a) * frameAlpha;
                 // The threshold is just above one step of 8-bit alpha (1/255).
-                if (Mathf.Abs(og - sl.Last) > 0.004f) { sl.Last = og; sl.Img.color = new Color(1f, 1f, 1f, og); }
+                if (Mathf.Abs(alpha - sl.Last) > 0.004f) { sl.Last = alpha; sl.Img.color = new Color(1f, 1f, 1f, alpha); }
             }
         }
 
         // the stream : out from the row's two edges, then it darkens.
-        private void streamUpdate()
+        private void UpdateStream()
         {
             if (streamL == null) { return; }
             float n = since - streamAt, on, off, aStrip;

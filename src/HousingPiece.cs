@@ -132,12 +132,12 @@ namespace Worldgate
             render.sharedMaterial = vortex;
             render.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             render.receiveShadows = false;
-            Vortex air = fx.AddComponent<Vortex>();
+            Vortex swirl = fx.AddComponent<Vortex>();
 
             // The smoke: assembled in code.
 
-            air.Mist = BuildMist(plane, smoke);
-            air.MistEdge = BuildEdgeMist(plane, smoke);
+            swirl.Mist = BuildMist(plane, smoke);
+            swirl.MistEdge = BuildEdgeMist(plane, smoke);
 
             Piece piece = clone.GetComponent<Piece>();
             Tr.Load(null);

@@ -152,7 +152,7 @@ namespace Worldgate
         private RectTransform view;
         private RectTransform titleGlow;
         private FrameFx frame;
-        private CanvasGroup content2;
+        private CanvasGroup body;
         private bool picked;
         private float pickedAt;
         private float holdFor;
@@ -256,7 +256,7 @@ namespace Worldgate
             inst.fade.alpha = 0f;
             // When framed and animating, Animate fades the body in after the frame. Otherwise the
             // body shows at once.
-            inst.content2.alpha = inst.frame != null && Plugin.Animate ? 0f : 1f;
+            inst.body.alpha = inst.frame != null && Plugin.Animate ? 0f : 1f;
             inst.picked = false;
             inst.closingAt = -1f;
             inst.frame?.Open();
@@ -336,7 +336,7 @@ namespace Worldgate
                     string rawName = one.ReadString();
                     // The author id the game's word filter checks the name against. Empty means no
                     // author and maps to PlatformUserID.None.
-                    string wordKey = one.ReadString();
+                    string authorId = one.ReadString();
                     e.Pos = one.ReadVector3();
                     e.Target = one.ReadZDOID();
                     e.Flags = one.ReadInt();
@@ -359,16 +359,16 @@ namespace Worldgate
                     // against each row's own author id.
                     e.Name = Plugin.FilterNames.Value
                         ? CensorShittyWords.FilterUGC(rawName, UGCType.Text,
-                              wordKey.Length == 0 ? Splatform.PlatformUserID.None : new Splatform.PlatformUserID(wordKey),
+                              authorId.Length == 0 ? Splatform.PlatformUserID.None : new Splatform.PlatformUserID(authorId),
                               0L) ?? ""
                         : rawName;
                     // The biome is worked out on this client from the world generator at the
                     // portal's position, not shipped.
-                    Heightmap.Biome godBiome =
+                    Heightmap.Biome biome =
                         WorldGenerator.instance.GetBiome(e.Pos);
                     e.Biome = Localization.instance.Localize(
-                        BiomeSector.GetBiomeName(godBiome));
-                    e.BiomeColour = BiomeColour(godBiome);
+                        BiomeSector.GetBiomeName(biome));
+                    e.BiomeColour = BiomeColour(biome);
                     parsed.Add(e);
                 }
                 int personCount = pkg.ReadInt();
@@ -543,7 +543,7 @@ namespace Worldgate
             if (!picked && closingAt < 0f)
             {
                 // The body waits for the frame it sits behind.
-                content2.alpha = framed ? Ease(((Time.unscaledTime - shownAt) * tempo - 0.40f) / 0.25f) : 1f;
+                body.alpha = framed ? Ease(((Time.unscaledTime - shownAt) * tempo - 0.40f) / 0.25f) : 1f;
             }
             // The rules draw outward; the glow under the title swells then breathes.
             foreach (RectTransform r in rails)
@@ -619,7 +619,7 @@ namespace Worldgate
             float hold = framed ? 0.30f / tempo : 0.12f;
             float age = Time.unscaledTime - closingAt;
             // The content fades first, then the whole screen.
-            content2.alpha = Mathf.MoveTowards(content2.alpha, 0f, Time.unscaledDeltaTime / 0.12f);
+            body.alpha = Mathf.MoveTowards(body.alpha, 0f, Time.unscaledDeltaTime / 0.12f);
             // The screen holds full until 0.1 s before the end of the hold, then fades out. With
             // hold 0.30: full until 0.20, gone at 0.30.
             fade.alpha = 1f - Ease((age - (hold - 0.1f)) / 0.1f);
@@ -936,7 +936,7 @@ namespace Worldgate
                 frame != null ? new Color(0, 0, 0, 0) : Panel,   // the solid panel stays as the fallback
                 new Vector2(PanelW, MinPanelH()));
             panelRt.anchorMin = panelRt.anchorMax = panelRt.pivot = new Vector2(0.5f, 0.5f);
-            content2 = panelRt.gameObject.AddComponent<CanvasGroup>();
+            body = panelRt.gameObject.AddComponent<CanvasGroup>();
             if (frame != null)
             {
                 // Only a warning; the panel is still laid out at its own size.
@@ -1275,8 +1275,8 @@ namespace Worldgate
             flashTarget = id;
             // The row is found through shown, whose first 200 entries match rows index for index.
             // A pick from beyond the cap gets no row and no pulse.
-            int toTop = shown.FindIndex(e => e.Id == id);
-            Begin(toTop >= 0 && toTop < rows.Count ? rows[toTop] : null, false);
+            int index = shown.FindIndex(e => e.Id == id);
+            Begin(index >= 0 && index < rows.Count ? rows[index] : null, false);
         }
 
         void Unlink()
@@ -1511,18 +1511,18 @@ namespace Worldgate
             // Empty until the list arrives, or while the source is not in it.
             accessText.text = !listed ? "" : noAccess ? Tr.U("not_shared") : c == null ? "" : WhyText(c);
             // The band's buttons need the manage bit and a multiplayer world.
-            bool gamed = c != null && c.Manage && MultiplayerWorld();
-            bool legacy = gamed && c.Legacy;
-            everyoneBtn.SetActive(gamed && !legacy);
-            wardBtn.SetActive(gamed && !legacy);
-            shareBtn.SetActive(gamed && !legacy);
+            bool canManage = c != null && c.Manage && MultiplayerWorld();
+            bool legacy = canManage && c.Legacy;
+            everyoneBtn.SetActive(canManage && !legacy);
+            wardBtn.SetActive(canManage && !legacy);
+            shareBtn.SetActive(canManage && !legacy);
             keepBtn.SetActive(legacy);
             privateBtn.SetActive(legacy);
             // For a legacy portal the prompt replaces the reason text.
             if (legacy) accessText.text = Tr.U("legacy_prompt");
             // Forced shut when the sheet's button is hidden, so it cannot stay open without it.
-            if (!gamed || legacy) dropOpen = false;
-            if (gamed)
+            if (!canManage || legacy) dropOpen = false;
+            if (canManage)
             {
                 // The toggles show their state in text and colour, and pulse when it changes.
                 everyoneText.text = Tr.U(c.Everyone ? "everyone_on" : "everyone_off");
