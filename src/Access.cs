@@ -497,7 +497,7 @@ namespace Worldgate
         {
             int picked = all.Count(z => z.GetInt(Plugin.SelKey, 0) == 1);
             int linked = all.Count(z => z.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal) != ZDOID.None);
-            sb.Append("Portal Network ").Append("0.1.0").Append(", protocol ").Append(1).Append('\n')
+            sb.Append("Portal Network ").Append(Plugin.Version).Append(", protocol ").Append(Net.Proto).Append('\n')
               .Append(all.Count).Append(" portals, ").Append(linked).Append(" linked, ").Append(picked).Append(" with a destination chosen in the screen\n")
               .Append("travel check ").Append(Rules.ServerTravelCheck ? "on" : "off")
               .Append(", ").Append(ZNet.instance.GetPeerConnections()).Append(" peers connected");

@@ -39,7 +39,7 @@ namespace Worldgate
                 // each remaining owner is named once per method.
                 var owners = info.Prefixes.Concat(info.Postfixes).Concat(info.Transpilers)
                                  .Concat(info.Finalizers).Select(x => x.owner)
-                                 .Where(o => o != "com.lanrorio.portalnetwork").Distinct().ToList();
+                                 .Where(o => o != Plugin.Guid).Distinct().ToList();
                 if (owners.Count > 0)
                     found.Add($"{m.DeclaringType.Name}.{m.Name} ({string.Join(", ", owners)})");
             }

@@ -89,7 +89,7 @@ internal sealed class Dive : MonoBehaviour
     // The faster the perception speed, the quicker the whole thing plays. Player time stays normal.
     // Turned-off animation is the same presentation with the time, fields and cuts removed.
     private bool calm;
-    private float InT => calm ? 0.35f : TimeIn;
+    private float InT => calm ? CalmIn : TimeIn;
     private CanvasGroup hudGroup;
     private bool hudAdded;
     private float hudWas = 1f;
@@ -948,8 +948,8 @@ internal sealed class Dive : MonoBehaviour
         r.sharedMaterial = arrivalMat;
         r.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
         r.receiveShadows = false;
-        Vortex.Window(arrivalMat, Preview.I == null ? null : Preview.I.Get(sourcePos, 0),
-            Preview.I == null ? null : Preview.I.Get(sourcePos, 1));
+        Vortex.Window(arrivalMat, Preview.I == null ? null : Preview.I.Get(sourcePos, Preview.Day),
+            Preview.I == null ? null : Preview.I.Get(sourcePos, Preview.Night));
         arrivalPhase = 6f;
     }
 
@@ -1038,7 +1038,7 @@ internal sealed class Dive : MonoBehaviour
         // the dive.
         foreach (TeleportWorld tw in UnityEngine.Object.FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None))
         {
-            if (!tw.name.StartsWith("portal_network")) continue;
+            if (!tw.name.StartsWith(HousingPiece.PrefabName)) continue;
             if (tw.GetComponent<ZNetView>()?.GetZDO() == null) continue;
             // Squared distances compared with the squared limit, so no root is taken.
             float d = (tw.transform.position - player.transform.position).sqrMagnitude;

@@ -18,7 +18,7 @@ namespace Worldgate
             ZDO z = (NView?.GetValue(__instance) as ZNetView)?.GetZDO();
             if (z == null) return;
             if (z.GetInt(Plugin.SelKey, 0) != 1) return;
-            Vector3 dest = z.GetVec3("wg_target_pos", Vector3.zero);
+            Vector3 dest = z.GetVec3(Net.TargetPos, Vector3.zero);
             // A zero vector is read as no stored target.
             if (dest == Vector3.zero) return;
             string name = Net.NameAt(dest);

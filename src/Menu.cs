@@ -270,7 +270,7 @@ namespace Worldgate
             // This fill runs before the request, so the asking state is on screen while the answer
             // is on its way.
             inst.Refill();
-            ZRoutedRpc.instance.InvokeRoutedRPC("WG_RequestList");
+            ZRoutedRpc.instance.InvokeRoutedRPC(Net.RequestList);
             return true;
         }
 
@@ -304,15 +304,15 @@ namespace Worldgate
                 // The version string is optional. If it cannot be read, shipped stays empty and
                 // the note shows "?".
                 try { shipped = pkg.ReadString(); } catch (Exception) { }
-                if (proto != 1)
+                if (proto != Net.Proto)
                 {
                     // A server on another protocol: the screen stays read-only.
                     inst.mismatch = true;
                     inst.serverNote = Tr.U("proto_differs",
-                        shipped.Length == 0 ? "?" : shipped, "0.1.0");
+                        shipped.Length == 0 ? "?" : shipped, Plugin.Version);
                     Plugin.Log.LogWarning(
                         $"Portal Network: the server speaks protocol {proto} (version {shipped}), " +
-                        "this is protocol 1 (0.1.0); the screen is " +
+                        $"this is protocol {Net.Proto} ({Plugin.Version}); the screen is " +
                         "read-only until the versions match");
                     // Counts as answered, so the note rather than "asking" or "no server" fills
                     // the empty list.
@@ -740,11 +740,11 @@ namespace Worldgate
             foreach (GameObject r in rows) Destroy(r);
             rows.Clear();
             // Size the scroll area to its rows so the view masks the overflow.
-            int visible = Mathf.Clamp(Mathf.Min(shown.Count, 200), MinRows, MaxVisibleRows);
+            int visible = Mathf.Clamp(Mathf.Min(shown.Count, MaxRows), MinRows, MaxVisibleRows);
             // The content is at least the view's six rows, so a short list does not scroll. 20
             // rows give 20 × 56 = 1120 units. The -14 keeps the content narrower than the view,
             // leaving the right edge where the 6-wide bar sits.
-            content.sizeDelta = new Vector2(-14f, Mathf.Max(visible * (RowH + RowGap), Mathf.Min(shown.Count, 200) * (RowH + RowGap)));
+            content.sizeDelta = new Vector2(-14f, Mathf.Max(visible * (RowH + RowGap), Mathf.Min(shown.Count, MaxRows) * (RowH + RowGap)));
             // Shown only when the list is empty. Its text says why, in this order: mismatch, no
             // answer, asking, no access, none.
             empty.gameObject.SetActive(shown.Count == 0);
@@ -758,7 +758,7 @@ namespace Worldgate
             bool animateRow = animateRows && shown.Count > 0;
             // Each row waits 0.035 s after the one before it, up to row 10. At speed 1 with the
             // frame, row 0 comes in at 0.40 s and rows 10 onward at 0.75 s.
-            for (int i = 0; i < Mathf.Min(shown.Count, 200); i++)
+            for (int i = 0; i < Mathf.Min(shown.Count, MaxRows); i++)
                 rows.Add(MakeRow(shown[i], i, target, here,
                     // The first fill of an opening staggers in after the frame has opened.
                     animateRow ? (frame != null && Plugin.Animate ? 0.4f / Mathf.Max(0.25f, Plugin.UiSpeed.Value) : 0f) + Mathf.Min(i, 10) * 0.035f : -1f));
@@ -1268,7 +1268,7 @@ namespace Worldgate
         {
             // One pick per hold. Nothing is sent on a mismatched protocol.
             if (picked || closing || mismatch) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC("WG_Select", sourceId, id);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Net.Select, sourceId, id);
             string name = entries.Find(e => e.Id == id)?.Name ?? "";
             // The name is taken now, since the entry may change before the confirmation.
             StartCoroutine(ConfirmLater(sourceId, id, name));
@@ -1283,7 +1283,7 @@ namespace Worldgate
         {
             if (picked || closing || mismatch) return;
             // ZDOID.None as the target asks the server to unlink.
-            ZRoutedRpc.instance.InvokeRoutedRPC("WG_Select", sourceId, ZDOID.None);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Net.Select, sourceId, ZDOID.None);
             StartCoroutine(ConfirmLater(sourceId, ZDOID.None, ""));
             Begin(null, true);
         }
@@ -1321,7 +1321,7 @@ namespace Worldgate
         {
             yield return new WaitForSecondsRealtime(seconds);
             // A refetch after the menu has closed is skipped.
-            if (open && !closing) ZRoutedRpc.instance.InvokeRoutedRPC("WG_RequestList");
+            if (open && !closing) ZRoutedRpc.instance.InvokeRoutedRPC(Net.RequestList);
         }
 
         System.Collections.IEnumerator ConfirmLater(ZDOID from, ZDOID to, string name)
@@ -1329,7 +1329,7 @@ namespace Worldgate
             // This coroutine runs on its own schedule from Begin's refetches, so the list may
             // already be fresh.
             yield return new WaitForSecondsRealtime(0.8f);
-            ZRoutedRpc.instance.InvokeRoutedRPC("WG_RequestList");
+            ZRoutedRpc.instance.InvokeRoutedRPC(Net.RequestList);
             yield return new WaitForSecondsRealtime(0.6f);
             Entry cur = entries.Find(e => e.Id == from);
             // The centre message shows only if the menu has closed or is closing by now, and only
@@ -1411,7 +1411,7 @@ namespace Worldgate
                     // Enter picks only once the arrows have been used, or while the search box has
                     // focus and holds text. In the second case it takes the top row, index 0.
                     if (keyNav || (typing && searchField.text.Length > 0))
-                        Pick(shown[Mathf.Clamp(keyNav ? pad : 0, 0, Mathf.Min(shown.Count, 200) - 1)].Id);
+                        Pick(shown[Mathf.Clamp(keyNav ? pad : 0, 0, Mathf.Min(shown.Count, MaxRows) - 1)].Id);
                 }
             }
         }
@@ -1420,7 +1420,7 @@ namespace Worldgate
         {
             if (step == 0 || shown.Count == 0) return;
             // Clamped to the built rows, capped at 200.
-            pad = Mathf.Clamp(pad + step, 0, Mathf.Min(shown.Count, 200) - 1);
+            pad = Mathf.Clamp(pad + step, 0, Mathf.Min(shown.Count, MaxRows) - 1);
             ApplyPad();
         }
 
@@ -1450,7 +1450,7 @@ namespace Worldgate
         {
             // Nothing is sent on a mismatched protocol.
             if (mismatch) return;
-            ZRoutedRpc.instance.InvokeRoutedRPC("WG_Share", sourceId, op, a, b);
+            ZRoutedRpc.instance.InvokeRoutedRPC(Net.Share, sourceId, op, a, b);
             StartCoroutine(Again());
         }
 
@@ -1598,7 +1598,7 @@ namespace Worldgate
         {
             // Skipped if the menu closed meanwhile.
             yield return new WaitForSecondsRealtime(0.7f);
-            if (open) ZRoutedRpc.instance.InvokeRoutedRPC("WG_RequestList");
+            if (open) ZRoutedRpc.instance.InvokeRoutedRPC(Net.RequestList);
         }
 
         // ------------------------------------------------------------------ helpers

@@ -74,7 +74,7 @@ namespace Worldgate
             // Reply layout: protocol, version string, record count, one nested byte array per
             // record, then roster count and key/value pairs. The menu must read it in this order.
             pkg.Write(Proto);
-            pkg.Write("0.1.0");
+            pkg.Write(Plugin.Version);
             pkg.Write(mine.Count);
             foreach (var z in mine)
             {
@@ -93,7 +93,7 @@ namespace Worldgate
                 rec.Write(z.GetConnectionZDOID(ZDOExtraData.ConnectionType.Portal));
                 rec.Write(flags);
                 rec.Write(Access.OwnerName(z));
-                rec.Write(manage ? z.GetString("wg_share", "") : ""); // Share list only for those who may manage.
+                rec.Write(manage ? z.GetString(Access.ShareKey, "") : ""); // Share list only for those who may manage.
                 pkg.Write(rec.GetArray());
             }
             var roster = Access.Roster(who);

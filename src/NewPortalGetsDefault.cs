@@ -15,7 +15,7 @@ namespace Worldgate
             // Only pieces whose creator is the local player go on; pieces credited to anyone else
             // keep their own destination.
             if (local == null || uid != local.GetPlayerID()) return;
-            if (!__instance.name.StartsWith("portal_network")) return;
+            if (!__instance.name.StartsWith(HousingPiece.PrefabName)) return;
 
             // A piece without a network object has no id to name in the request, so it is left
             // alone.
@@ -33,7 +33,7 @@ namespace Worldgate
             // The player or the network may be gone after the wait, so both are checked again
             // before sending.
             if (ZRoutedRpc.instance != null && Player.m_localPlayer != null)
-                ZRoutedRpc.instance.InvokeRoutedRPC("WG_SelectAt", new object[] { id, dest });
+                ZRoutedRpc.instance.InvokeRoutedRPC(Net.SelectAt, new object[] { id, dest });
         }
     }
 }

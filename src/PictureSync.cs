@@ -19,7 +19,7 @@ namespace Worldgate
         /// <summary>
         /// Exactly 44 parts of 16384 bytes. MaxParts allows a little more.
         /// </summary>
-        private const int Dxt1Bytes = 720896;
+        internal const int Dxt1Bytes = 720896;
         private const int MaxParts = 48;
         private const float PartGap = 0.1f;
         private const float AskAgain = 120f;

@@ -11,7 +11,7 @@ namespace Worldgate
     internal static class Prefs
     {
         private static readonly string FilePath =
-            Path.Combine(BepInEx.Paths.ConfigPath, "com.lanrorio.portalnetwork.player.txt");
+            Path.Combine(BepInEx.Paths.ConfigPath, Plugin.Guid + ".player.txt");
         /// <summary>
         /// Each entry is five tab-separated fields: player key, kind, x, y, z. Lines with any other
         /// field count are dropped on load.

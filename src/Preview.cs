@@ -70,7 +70,7 @@ namespace Worldgate
             string file = Path.Combine(Dir(), key + ".dxt");
             // A file of any other length is treated as absent, because LoadRawTextureData needs
             // exactly this many bytes.
-            byte[] bytes = File.Exists(file) && new FileInfo(file).Length == 720896
+            byte[] bytes = File.Exists(file) && new FileInfo(file).Length == PictureSync.Dxt1Bytes
                 ? File.ReadAllBytes(file)
                 : PictureSync.ReadServerFile(key.Substring(0, key.LastIndexOf('_')), slot);
             // Held in memory so later frames do not touch the disk or the server again.
@@ -108,7 +108,7 @@ namespace Worldgate
             if (player == null || player.IsDead() || player.IsTeleporting() || Camera.main == null) return;
             foreach (TeleportWorld tw in FindObjectsByType<TeleportWorld>(FindObjectsSortMode.None))
             {
-                if (!tw.name.StartsWith("portal_network")) continue;
+                if (!tw.name.StartsWith(HousingPiece.PrefabName)) continue;
                 if (tw.GetComponent<ZNetView>()?.GetZDO() == null) continue;
                 if (Vector3.Distance(tw.transform.position, player.transform.position) > NearRange) continue;
                 // one snapshot per place and time of day; lingering retakes it only after Retake
