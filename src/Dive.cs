@@ -235,7 +235,7 @@ internal sealed class Dive : MonoBehaviour
         inst.phase = Phase.In;
         inst.phaseAt = Time.unscaledTime;
         inst.freeze = false;
-        if (!inst.calm) inst.Play(Rush(), Close, 1f);
+        if (!inst.calm) inst.Play(Rush(), 0.9f, 1f);
         if (beforeTeleport)
         {
             inst.awaiting = true;
@@ -435,7 +435,7 @@ internal sealed class Dive : MonoBehaviour
             // The nearest the camera gets is a couple of metres in front of the glass, whatever the
             // distance was; the scale applied on the way in carries this back to the live one.
             if (Opening(source, out var oc, out var of))
-                stopDist = Mathf.Clamp(Mathf.Min(StopAt, Vector3.Distance(startPos, oc)), TimeOut, StopAt);
+                stopDist = Mathf.Clamp(Mathf.Min(StopAt, Vector3.Distance(startPos, oc)), 1.2f, StopAt);
         }
 
         float t = freeze ? frozenT : (Time.unscaledTime - phaseAt) * smooth;
@@ -594,7 +594,7 @@ internal sealed class Dive : MonoBehaviour
                 fx.Chroma = 0.5f * (1f - Cubic(t / 0.45f));
             }
 
-            if (!burst) { burst = true; if (!calm) Play(Boom(), Close, 1f); }
+            if (!burst) { burst = true; if (!calm) Play(Boom(), 0.9f, 1f); }
 
             HudFade(Smooth(t / 0.45f));
             if (cover != null) DestroyCover();
@@ -631,12 +631,12 @@ internal sealed class Dive : MonoBehaviour
         float u = t - ArrivalHold;
         holdingInput = !freeze && u < 0;
         float e = u <= 0 ? 0f : Cubic(u / TimeOut);
-        if (u >= 0 && !whooshed) { whooshed = true; if (!calm) Play(Whoosh(), Close, 1f); }
+        if (u >= 0 && !whooshed) { whooshed = true; if (!calm) Play(Whoosh(), 0.9f, 1f); }
 
         Transform tr = dest.transform;
         // A framing point in front of the destination along its forward and 1.7 m up, looking
         // along that forward.
-        Vector3 fp = tr.position + tr.forward * TimeOut + Vector3.up * 1.7f;
+        Vector3 fp = tr.position + tr.forward * 1.2f + Vector3.up * 1.7f;
         Quaternion fr = Quaternion.LookRotation(tr.forward, Vector3.up);
 
         if (outHide && !hidden && Camera.main != null)

@@ -1019,18 +1019,18 @@ namespace Worldgate
             BuildBand(panel);
 
             // The search box: the game's name box once more; it filters the list as you type.
-            searchField = TextBox(panel, new Vector2(Pad, -252f), new Vector2(460f, Pad), Tr.U("search_hint"));
+            searchField = TextBox(panel, new Vector2(Pad, -252f), new Vector2(460f, 40f), Tr.U("search_hint"));
             // Without a cloned field there is no search box and no search tag. Refill then treats
             // the query as empty.
             if (searchField != null)
             {
                 searchField.onValueChanged.AddListener(_ => refillAt = Time.unscaledTime + 0.15f);
                 searchTag = Label(panel, "SearchTag", 15f, new Color(Warm.r, Warm.g, Warm.b, 0.5f),
-                    TextAlignmentOptions.MidlineRight, new Vector2(400f, -252f), new Vector2(92f, Pad));
+                    TextAlignmentOptions.MidlineRight, new Vector2(400f, -252f), new Vector2(92f, 40f));
                 searchTag.text = Tr.U("search");
             }
             count = Label(panel, "Count", 17f, Dim, TextAlignmentOptions.MidlineRight,
-                new Vector2(PanelW - Pad - 200f, -252f), new Vector2(200f, Pad));
+                new Vector2(PanelW - Pad - 200f, -252f), new Vector2(200f, 40f));
 
             // Column header.
             float hy = -298f;
@@ -1071,7 +1071,7 @@ namespace Worldgate
             // Clamped, so the list cannot be dragged past either end.
             scroll.movementType = UnityEngine.UI.ScrollRect.MovementType.Clamped;
             // A wheel step moves 40 units, a little under one 56-unit row.
-            scroll.scrollSensitivity = Pad;
+            scroll.scrollSensitivity = 40f;
             RectTransform barBg = Box(view, "Bar", new Color(Accent.r, Accent.g, Accent.b, 0.12f), new Vector2(6f, 0f));
             barBg.anchorMin = new Vector2(1f, 0f);
             barBg.anchorMax = new Vector2(1f, 1f);
@@ -1091,7 +1091,7 @@ namespace Worldgate
 
             // Only shown when the list is empty.
             empty = Label(panel, "Empty", 21f, new Color(Warm.r, Warm.g, Warm.b, 0.75f), TextAlignmentOptions.Center,
-                new Vector2(Pad, -404f), new Vector2(PanelW - 80f, Pad));
+                new Vector2(Pad, -404f), new Vector2(PanelW - 80f, 40f));
             // The share list. Built last, so it draws above the list.
             BuildDropdown(panel);
             // The catcher must never eat the share list's own clicks.
@@ -1141,29 +1141,29 @@ namespace Worldgate
         void BuildBand(RectTransform panel)
         {
             Label(panel, "AccessLabel", 17f, Dim, TextAlignmentOptions.MidlineLeft,
-                new Vector2(Pad, -202f), new Vector2(92f, Pad)).text = Tr.U("access");
+                new Vector2(Pad, -202f), new Vector2(92f, 40f)).text = Tr.U("access");
             accessText = Label(panel, "Access", 21f, Warm, TextAlignmentOptions.MidlineLeft,
-                new Vector2(134f, -202f), new Vector2(420f, Pad));
+                new Vector2(134f, -202f), new Vector2(420f, 40f));
             accessText.enableWordWrapping = false;
             accessText.overflowMode = TextOverflowModes.Ellipsis;
 
             // Laid out right to left from 1200: share at 1024, ward at 888, everyone at 690.
             float right = PanelW - Pad;
-            shareBtn = Btn(panel, "SHARE WITH +", new Vector2(right - 176f, -202f), new Vector2(176f, Pad), 17f,
+            shareBtn = Btn(panel, "SHARE WITH +", new Vector2(right - 176f, -202f), new Vector2(176f, 40f), 17f,
                 () =>
                 {
                     dropOpen = !dropOpen; if (dropOpen) dropAt = Time.unscaledTime; Refill();
                 });
             // The ward and everyone buttons send the opposite of what the list last said. The
             // screen changes only after the refetch brings the new flags.
-            wardBtn = Btn(panel, "WARD", new Vector2(right - 176f - 8f - 128f, -202f), new Vector2(128f, Pad), 17f,
+            wardBtn = Btn(panel, "WARD", new Vector2(right - 176f - 8f - 128f, -202f), new Vector2(128f, 40f), 17f,
                 () =>
                 {
                     Entry cur = entries.Find(e => e.Id == sourceId);
                     // Sends "1" while the ward currently blocks and "0" while it does not.
                     if (cur != null) Share((int)Net.Op.SetWard, cur.WardBlocked ? "1" : "0");
                 }).GetComponent<Button>().gameObject;
-            everyoneBtn = Btn(panel, "EVERYONE", new Vector2(right - 176f - 8f - 128f - 8f - 190f, -202f), new Vector2(190f, Pad), 17f,
+            everyoneBtn = Btn(panel, "EVERYONE", new Vector2(right - 176f - 8f - 128f - 8f - 190f, -202f), new Vector2(190f, 40f), 17f,
                 () =>
                 {
                     Entry cur = entries.Find(e => e.Id == sourceId);
@@ -1175,11 +1175,11 @@ namespace Worldgate
             wardText = wardBtn.transform.Find("Face/Text").GetComponent<TextMeshProUGUI>();
 
             // KEEP SHARED and MAKE PRIVATE, shown only for legacy portals, at the far end.
-            privateBtn = Btn(panel, "MAKE PRIVATE", new Vector2(right - 190f, -202f), new Vector2(190f, Pad), 17f,
+            privateBtn = Btn(panel, "MAKE PRIVATE", new Vector2(right - 190f, -202f), new Vector2(190f, 40f), 17f,
                 () => Share((int)Net.Op.Absorb, "private")).GetComponent<Button>().gameObject;
             // The legacy pair sits at 1010 and 832, over the same stretch the normal buttons use;
             // RefreshBand shows one set or the other.
-            keepBtn = Btn(panel, "KEEP SHARED", new Vector2(right - 190f - 8f - 170f, -202f), new Vector2(170f, Pad), 17f,
+            keepBtn = Btn(panel, "KEEP SHARED", new Vector2(right - 190f - 8f - 170f, -202f), new Vector2(170f, 40f), 17f,
                 () => Share((int)Net.Op.Absorb, "keep")).GetComponent<Button>().gameObject;
         }
 
@@ -1206,7 +1206,7 @@ namespace Worldgate
             // A solid fill with a rail at its edge.
             Pin(Box(drop, "Edge", Accent, new Vector2(340, 2)), 0f, 0f);
             Label(drop, "DropTitle", 16f, AccentBright, TextAlignmentOptions.MidlineLeft,
-                new Vector2(14f, -4f), new Vector2(300f, Foot)).text = Tr.U("share_with");
+                new Vector2(14f, -4f), new Vector2(300f, 30f)).text = Tr.U("share_with");
             dropView = Box(drop, "View", new Color(0, 0, 0, 0), new Vector2(340f, 280f));
             Pin(dropView, 0f, -36f);
             dropView.gameObject.AddComponent<RectMask2D>();
@@ -1222,7 +1222,7 @@ namespace Worldgate
             dscroll.viewport = dropView;
             dscroll.horizontal = false;
             dscroll.movementType = UnityEngine.UI.ScrollRect.MovementType.Clamped;
-            dscroll.scrollSensitivity = Foot;
+            dscroll.scrollSensitivity = 30f;
             dropdown.SetActive(false);
         }
 
@@ -1239,7 +1239,7 @@ namespace Worldgate
         {
             RectTransform f = (RectTransform)nameField.transform;
             // Made once and played again on each rename.
-            if (nameGlint == null) nameGlint = Sweep.Add(f, 100f, Pad, 0f, 0.35f);
+            if (nameGlint == null) nameGlint = Sweep.Add(f, 100f, 40f, 0f, 0.35f);
             nameGlint.Play(-50f, f.rect.width + 50f, 0.5f);
         }
 
@@ -1905,7 +1905,7 @@ namespace Worldgate
             {
                 RectTransform f = face;
                 if (glint == null) glint = Sweep.Add(f, 56f, f.rect.height - 4f, 0f, 0.28f);
-                glint.Play(-30f, f.rect.width + Foot, 0.35f);
+                glint.Play(-30f, f.rect.width + 30f, 0.35f);
             }
 
             public void SetDisabledLook(bool v)
