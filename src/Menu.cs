@@ -1903,9 +1903,8 @@ namespace Worldgate
 
             void PlayGlint()
             {
-                RectTransform f = face;
-                if (glint == null) glint = Sweep.Add(f, 56f, f.rect.height - 4f, 0f, 0.28f);
-                glint.Play(-30f, f.rect.width + 30f, 0.35f);
+                if (glint == null) glint = Sweep.Add(face, 56f, face.rect.height - 4f, 0f, 0.28f);
+                glint.Play(-30f, face.rect.width + 30f, 0.35f);
             }
 
             public void SetDisabledLook(bool v)

@@ -380,8 +380,7 @@ namespace Worldgate
             // server by RenameNeedsRights. Returning false skips the rename entirely.
             if (sender == ZDOMan.GetSessionID() && !ZNet.instance.IsServer())
             {
-                var loc = NView?.GetValue(__instance) as ZNetView;
-                var zdo = loc?.GetZDO();
+                var zdo = (NView?.GetValue(__instance) as ZNetView)?.GetZDO();
                 if (zdo != null && !Access.CanRename(zdo, Access.WhoIs(sender)))
                 {
                     if (Player.m_localPlayer != null)
